@@ -64,7 +64,7 @@ builder.Services.AddAuthorization();
 builder.Services.AddHostedService<DropFolderWatcherService>();
 builder.Services.AddScoped<IDocumentPipelineService,  DocumentPipelineService>();
 builder.Services.AddScoped<IClassificationService,     ClassificationService>();
-builder.Services.AddScoped<IConversionService,         ConversionService>();
+builder.Services.AddScoped<IHeicConversionService,     HeicConversionService>();
 builder.Services.AddScoped<IRenameService,             RenameService>();
 builder.Services.AddScoped<IRoutingService,            RoutingService>();
 builder.Services.AddScoped<IDocumentReviewService,     DocumentReviewService>();

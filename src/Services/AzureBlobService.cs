@@ -12,7 +12,7 @@ public sealed partial class AzureBlobService : IAzureBlobService
 
     // Matches version strings in blob names, e.g. "v2.4.1" → "2.4.1"
     [GeneratedRegex(@"v(\d+\.\d+\.\d+)", RegexOptions.IgnoreCase)]
-    private static partial Regex VersionPattern();
+    internal static partial Regex VersionPattern();
 
     public AzureBlobService(IConfiguration config, ILogger<AzureBlobService> logger)
     {

@@ -1,0 +1,5 @@
+namespace DocImageSort.Api.Models;
+
+public class Borrower : BaseEntity
+{
+}

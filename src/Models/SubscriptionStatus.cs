@@ -1,0 +1,10 @@
+namespace DocImageSort.Api.Models;
+
+public enum SubscriptionStatus
+{
+    Trial,
+    Active,
+    Grace,
+    Cancelled,
+    Expired
+}

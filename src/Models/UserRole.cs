@@ -1,0 +1,7 @@
+namespace DocImageSort.Api.Models;
+
+public enum UserRole
+{
+    User,
+    Admin
+}
