@@ -16,7 +16,7 @@ public class SubscriptionGateMiddleware
     [
         "/api/auth/",
         "/api/stripe/",
-        "/api/users/profile"
+        "/api/users/me"
     ];
 
     public SubscriptionGateMiddleware(RequestDelegate next, IConfiguration config, ILogger<SubscriptionGateMiddleware> logger)
