@@ -112,6 +112,10 @@ if (!string.IsNullOrWhiteSpace(stripeKey))
     Stripe.StripeConfiguration.ApiKey = stripeKey;
 else
     app.Logger.LogWarning("Stripe:SecretKey is not configured — Stripe endpoints will not function.");
+// Stripe:ApiBase sends the SDK's requests to another host, such as the stand-in in stubs/
+var stripeApiBase = app.Configuration["Stripe:ApiBase"];
+if (!string.IsNullOrWhiteSpace(stripeApiBase))
+    Stripe.StripeConfiguration.StripeClient = new Stripe.StripeClient(stripeKey, apiBase: stripeApiBase);
 
 if (app.Environment.IsDevelopment())
     app.MapOpenApi();
