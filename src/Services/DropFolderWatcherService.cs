@@ -22,7 +22,7 @@ public class DropFolderWatcherService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        Directory.CreateDirectory(_dropPath);
+        // Program has created the folder before hosted services start.
         using var watcher = new FileSystemWatcher(_dropPath) { IncludeSubdirectories = false };
         watcher.Created += (_, e) => _ = HandleAsync(e.FullPath, stoppingToken);
         watcher.Renamed += (_, e) => _ = HandleAsync(e.FullPath, stoppingToken);

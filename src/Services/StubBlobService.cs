@@ -18,17 +18,16 @@ public sealed class StubBlobService : IAzureBlobService
         _logger = logger;
     }
 
-    public async Task<string> UploadReleaseAsync(string localFilePath, string blobName, CancellationToken ct = default)
+    public Task<string> UploadReleaseAsync(string localFilePath, string blobName, CancellationToken ct = default)
     {
         Directory.CreateDirectory(_folder);
         var target = Path.Combine(_folder, blobName);
-        await using (var source = File.OpenRead(localFilePath))
-        await using (var dest = File.Create(target))
-            await source.CopyToAsync(dest, ct);
+        // A release of the same name is replaced, as the Azure upload does.
+        File.Copy(localFilePath, target, overwrite: true);
 
         var uri = new Uri(target).AbsoluteUri;
         _logger.LogInformation("UploadRelease (local): stored {BlobName} → {Uri}", blobName, uri);
-        return uri;
+        return Task.FromResult(uri);
     }
 
     public Task<(string? Version, string? DownloadUrl)> GetLatestReleaseAsync(CancellationToken ct = default)

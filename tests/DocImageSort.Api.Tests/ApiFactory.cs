@@ -1,5 +1,7 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using DocImageSort.Api.Data;
 using Microsoft.AspNetCore.Hosting;
@@ -54,6 +56,16 @@ public class ApiFactory : WebApplicationFactory<Program>
             new { firstName, lastName = "Lee", email, password = "Passw0rd!" });
         res.EnsureSuccessStatusCode();
         return (await Json(res)).GetProperty("token").GetString()!;
+    }
+
+    /// <summary>A loopback port that nothing listens on at the moment it is returned.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public static async Task<JsonElement> Json(HttpResponseMessage res) =>

@@ -102,12 +102,7 @@ public class EmailTests(SmtpFactory mail)
     [Fact]
     public async Task Unreachable_server_fails_the_send_but_not_registration()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        using var api = SmtpFactory.WithSmtpPort(closedPort);
+        using var api = SmtpFactory.WithSmtpPort(FreePort());
         using (var scope = api.Services.CreateScope())
             await Assert.ThrowsAnyAsync<SocketException>(() =>
                 scope.ServiceProvider.GetRequiredService<IEmailService>().SendVerificationEmailAsync("x@example.com", "123456"));

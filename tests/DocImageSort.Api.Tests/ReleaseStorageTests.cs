@@ -16,10 +16,7 @@ public sealed class AzuriteFactory : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = ApiFactory.FreePort();
 
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "DocImageSort.slnx"))) root = Path.GetDirectoryName(root)!;
