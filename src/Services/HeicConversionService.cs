@@ -25,8 +25,11 @@ public class HeicConversionService : IHeicConversionService
         if (!HeicExtensions.Contains(ext))
             return filePath; // Not HEIC — return as-is
 
-        // photo.HEIC becomes photo.jpg in the same folder.
+        // photo.HEIC becomes photo.jpg in the same folder; a photo.jpg already there is kept and
+        // the new one becomes photo (1).jpg, photo (2).jpg and so on.
         var jpegPath = Path.ChangeExtension(filePath, ".jpg");
+        for (var n = 1; File.Exists(jpegPath); n++)
+            jpegPath = $"{Path.ChangeExtension(filePath, null)} ({n}).jpg";
 
         try
         {

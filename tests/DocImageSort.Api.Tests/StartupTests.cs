@@ -55,15 +55,29 @@ public class StartupTests
         _ = factory.Server;
         var drop = Path.Combine(factory.Root, "drop");
         File.WriteAllText(Path.Combine(drop, "note.txt"), "keep me");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "TestData", "photo.heic"), Path.Combine(drop, "photo.heic"));
+        // Same-named JPEGs of the user's stay, whether the conversion works or fails.
+        File.WriteAllText(Path.Combine(drop, "mine.jpg"), "my own photo");
+        File.WriteAllText(Path.Combine(drop, "broken.jpg"), "mine too");
+        File.WriteAllText(Path.Combine(drop, "broken.heic"), "not a photo");
+        var heic = Path.Combine(AppContext.BaseDirectory, "TestData", "photo.heic");
+        File.Copy(heic, Path.Combine(drop, "photo.heic"));
+        File.Copy(heic, Path.Combine(drop, "mine.heic"));
 
         var jpeg = Path.Combine(drop, "photo.jpg");
-        for (var i = 0; i < 60 && (!File.Exists(jpeg) || File.Exists(Path.Combine(drop, "photo.heic"))); i++)
+        var mine = Path.Combine(drop, "mine (1).jpg");
+        bool Converted(string heicName, string jpegPath) => File.Exists(jpegPath) && !File.Exists(Path.Combine(drop, heicName));
+        for (var i = 0; i < 60 && !(Converted("photo.heic", jpeg) && Converted("mine.heic", mine)); i++)
             await Task.Delay(250);
 
         Assert.False(File.Exists(Path.Combine(drop, "photo.heic")));
         using (var image = new ImageMagick.MagickImage(jpeg))
             Assert.Equal(ImageMagick.MagickFormat.Jpeg, image.Format);
         Assert.Equal("keep me", File.ReadAllText(Path.Combine(drop, "note.txt")));
+        Assert.Equal("my own photo", File.ReadAllText(Path.Combine(drop, "mine.jpg")));
+        Assert.Equal("mine too", File.ReadAllText(Path.Combine(drop, "broken.jpg")));
+        Assert.True(File.Exists(Path.Combine(drop, "broken.heic")));
+        Assert.False(File.Exists(Path.Combine(drop, "mine.heic")));
+        using (var image = new ImageMagick.MagickImage(mine))
+            Assert.Equal(ImageMagick.MagickFormat.Jpeg, image.Format);
     }
 }
