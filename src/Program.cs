@@ -275,10 +275,8 @@ using (var scope = app.Services.CreateScope())
 
             if (string.IsNullOrWhiteSpace(existing) && !string.IsNullOrWhiteSpace(fromEnv))
             {
-                // The null-forgiving access throws when the section is absent from the file. The
-                // catch then logs a warning and skips every later change, including the folder
-                // defaults.
-                root["Anthropic"]!["ApiKey"] = fromEnv;
+                // A section absent from the file is added.
+                (root["Anthropic"] ??= new JsonObject())["ApiKey"] = fromEnv;
                 changed = true;
             }
 
@@ -289,12 +287,12 @@ using (var scope = app.Services.CreateScope())
             {
                 // These are the same paths used as fallbacks above. Persisting them keeps the file
                 // and the runtime defaults in agreement.
-                root["DropFolder"]!["Path"] = @"C:\DocImageSort\Drop";
+                (root["DropFolder"] ??= new JsonObject())["Path"] = @"C:\DocImageSort\Drop";
                 changed = true;
             }
             if (string.IsNullOrWhiteSpace(filesExisting))
             {
-                root["FilesFolder"]!["Path"] = @"C:\DocImageSort\Files";
+                (root["FilesFolder"] ??= new JsonObject())["Path"] = @"C:\DocImageSort\Files";
                 changed = true;
             }
 
