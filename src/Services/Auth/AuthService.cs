@@ -362,8 +362,8 @@ public class AuthService : IAuthService
         {
             SubscriptionStatus.Trial when sub.TrialEndsAt is { } trialEnd =>
                 Math.Max(0, (int)Math.Ceiling((trialEnd - DateTime.UtcNow).TotalDays)),
-            SubscriptionStatus.Grace when sub.GracePeriodEndsAt is { } gracEnd =>
-                Math.Max(0, (int)Math.Ceiling((gracEnd - DateTime.UtcNow).TotalDays)),
+            SubscriptionStatus.Grace when sub.GracePeriodEndsAt is { } graceEnd =>
+                Math.Max(0, (int)Math.Ceiling((graceEnd - DateTime.UtcNow).TotalDays)),
             _ => null
         };
 
