@@ -98,7 +98,7 @@ public class StripeController : ControllerBase
             var service    = new Stripe.BillingPortal.SessionService();
             var session    = await service.CreateAsync(new Stripe.BillingPortal.SessionCreateOptions
             {
-                Customer  = sub!.StripeCustomerId!,
+                Customer  = sub.StripeCustomerId,
                 ReturnUrl = $"{appBaseUrl}/"
             });
 
@@ -119,10 +119,9 @@ public class StripeController : ControllerBase
     [HttpPost("webhook")]
     public async Task<IActionResult> Webhook()
     {
-        string body;
         // The raw body is kept exactly as received because the signature covers these bytes. Any
         // parsing or re-serialising first would break verification.
-        body = await new StreamReader(HttpContext.Request.Body).ReadToEndAsync();
+        var body = await new StreamReader(HttpContext.Request.Body).ReadToEndAsync();
 
         var secret = _config["Stripe:WebhookSecret"] ?? string.Empty;
 

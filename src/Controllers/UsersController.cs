@@ -26,7 +26,7 @@ public class UsersController(AppDbContext db, ILogger<UsersController> logger) :
             // A user without a subscription or tier is still returned.
             var user = await db.Users
                 .Include(u => u.Subscription)
-                    .ThenInclude(s => s != null ? s.Tier : null)
+                    .ThenInclude(s => s!.Tier)
                 .FirstOrDefaultAsync(u => u.Id == userId);
 
             if (user == null) return NotFound();
@@ -100,7 +100,7 @@ public class UsersController(AppDbContext db, ILogger<UsersController> logger) :
             // An account with no stored hash can never pass, and gets the same message as a wrong
             // password.
             if (user.PasswordHash == null ||
-                !BCrypt.Net.BCrypt.Verify(request.CurrentPassword, user.PasswordHash, hashType: BCrypt.Net.HashType.SHA384))
+                !BCrypt.Net.BCrypt.Verify(request.CurrentPassword, user.PasswordHash))
             {
                 logger.LogWarning("Change password failed — wrong current password for UserId={UserId}", userId);
                 return BadRequest(new { error = "Current password is incorrect." });

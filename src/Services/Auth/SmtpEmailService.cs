@@ -30,7 +30,7 @@ public class SmtpEmailService : IEmailService
     {
         // If there is no Email section, the fallback has an empty host, so every send fails at
         // connect time and is logged.
-        _cfg           = config.GetSection("Email").Get<SmtpConfig>() ?? new SmtpConfig("", 587, true, "", "", "", "DocImageSort");
+        _cfg           = config.GetSection("Email").Get<SmtpConfig>() ?? new SmtpConfig();
         _logger        = logger;
         _clientFactory = clientFactory;
     }
