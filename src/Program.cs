@@ -45,7 +45,7 @@ if (string.IsNullOrWhiteSpace(jwtKey))
 }
 
 builder.Services
-    .AddAuthentication("Bearer")
+    .AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer(options =>
     {
         options.TokenValidationParameters = new TokenValidationParameters
